@@ -213,7 +213,7 @@ namespace midianalyser
 
                             default:
                                 {
-                                    // Error does nothing, so an unknown meta event is not skipped.
+                                    // Error only reports it, so an unknown meta event is not skipped.
                                     // The following bytes are then read as event data.
                                     Error("Unknow Command: " + b.ToString("X"), true);
                                 } break;
@@ -345,6 +345,10 @@ namespace midianalyser
 
         private void Error(string s, bool wait)
         {
+            Console.WriteLine(s);
+
+            if (wait)
+                Console.ReadLine();
         }
 
 

@@ -80,6 +80,24 @@ namespace midianalyser
             Assert.Equal("01 01 81 40 3C 0A 00 82 00 00 82 05 00 3C 0A 00 80", Run(song));
         }
 
+        [Fact]
+        public void ReportsUnknownControllerAndGoesOn()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal("01 01 81 40 3C 0A 00 80", Run(Midi("00 903c40 00 b0407f 0a 803c00")));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("Unknow Controller: 64 | Data: 7F", output.ToString());
+        }
+
         [Theory]
         [InlineData("52494646 00000006 00010001 01f4", "Start enhält nicht MThd! Keine Mididatei!")]
         [InlineData("4d546864 00000006 00010001 e728", "not supported")]
