@@ -115,6 +115,8 @@ namespace midianalyser
             if (bycanal[bycanal.Count - 1].Count == 0)
                 bycanal.RemoveAt(bycanal.Count - 1);
 
+            CreateBitmap(bycanal);
+
 
             //Pausen einfügen
             List<Note> noten = new List<Note>();
@@ -219,7 +221,11 @@ namespace midianalyser
                 end[n.channel] = n.end;
             }
 
-            return bytes.ToArray();
+            byte[] result = bytes.ToArray();
+
+            CreateBitmap(result);
+
+            return result;
         }
 
         //-------------------------------------------------------------------------
@@ -327,20 +333,29 @@ namespace midianalyser
 
         private void SaveBitmap(int width, List<Rectangle> rects, List<int> channelof, string filename)
         {
-            Bitmap b = new Bitmap(width, 512);
-
-            Graphics g = Graphics.FromImage(b);
-
-            Pen[] pens = new Pen[] { Pens.Black, Pens.Red, Pens.Green, Pens.Yellow, Pens.Blue, Pens.Orange, Pens.DarkBlue, Pens.DarkGreen, Pens.Gold, Pens.Purple, Pens.Pink };
-
-            for (int i = 0; i < rects.Count; i++)
+            // Under Mono, libgdiplus draws no picture wider than 32767 pixels (a song longer
+            // than about 32.7 seconds); the picture is then left out and the conversion goes on.
+            try
             {
-                g.DrawRectangle(pens[channelof[i] % pens.Length], rects[i]);
+                Bitmap b = new Bitmap(width, 512);
+
+                Graphics g = Graphics.FromImage(b);
+
+                Pen[] pens = new Pen[] { Pens.Black, Pens.Red, Pens.Green, Pens.Yellow, Pens.Blue, Pens.Orange, Pens.DarkBlue, Pens.DarkGreen, Pens.Gold, Pens.Purple, Pens.Pink };
+
+                for (int i = 0; i < rects.Count; i++)
+                {
+                    g.DrawRectangle(pens[channelof[i] % pens.Length], rects[i]);
+                }
+
+                g.Dispose();
+
+                b.Save(filename);
             }
-
-            g.Dispose();
-
-            b.Save(filename);
+            catch (Exception e)
+            {
+                Console.WriteLine(filename + ": " + e.Message);
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -96,6 +97,23 @@ namespace midianalyser
             }
 
             Assert.Contains("Unknow Controller: 64 | Data: 7F", output.ToString());
+        }
+
+        [Fact]
+        public void DrawsChannelsAndFinishedStream()
+        {
+            File.Delete("midistart.png");
+            File.Delete("midiend.png");
+
+            // 3C from 0 to 200 ms in channel 0, 40 from 100 to 300 ms in channel 1.
+            Run(Midi("00 903c40 64 904040 64 803c00 64 804000"));
+
+            using (Bitmap start = new Bitmap("midistart.png"))
+                Assert.Equal(300, start.Width);
+
+            // The player reads the note of channel 1 at tick 101; its pen is red.
+            using (Bitmap end = new Bitmap("midiend.png"))
+                Assert.Equal(Color.Red.ToArgb(), end.GetPixel(150, 0x40 * 4).ToArgb());
         }
 
         [Theory]
