@@ -147,10 +147,8 @@ namespace midianalyser
                             case 0x07: //Cue
                                 {
 
-                                    // The length is read as a single byte, not as a
-                                    // variable-length quantity, so texts of 128 bytes or more
-                                    // would be misparsed.
-                                    byte len2 = ReadByte();
+                                    // The length is a variable-length quantity.
+                                    uint len2 = ReadVarLen();
 
                                     for (int i = 0; i < len2; i++)
                                         ReadByte();
@@ -213,9 +211,11 @@ namespace midianalyser
 
                             default:
                                 {
-                                    // Error only reports it, so an unknown meta event is not skipped.
-                                    // The following bytes are then read as event data.
+                                    // Error only reports it; its length and data are then skipped.
                                     Error("Unknow Command: " + b.ToString("X"), true);
+
+                                    uint len3 = ReadVarLen();
+                                    data_pos += (int)len3;
                                 } break;
                         } // Ende auswahl meta command
                     }
@@ -300,6 +300,13 @@ namespace midianalyser
                                     }
                                 }break;
 
+                            case 0xf0: //System Exclusive (F0, F7)
+                                {
+                                    // Skips the variable-length size and the data that follows.
+                                    uint len4 = ReadVarLen();
+                                    data_pos += (int)len4;
+                                }break;
+
                             default:
                                 {
 
@@ -355,6 +362,19 @@ namespace midianalyser
         private byte ReadByte()
         {
             return data[data_pos++];
+        }
+        private uint ReadVarLen() //variable Länge
+        {
+            uint d = 0;
+            byte b;
+
+            do
+            {
+                b = ReadByte();
+                d = (d << 7) | (uint)(b & 0x7f);
+            } while ((b & 0x80) != 0);
+
+            return d;
         }
         private ushort ReadWord() //big Endian
         {

@@ -58,7 +58,8 @@ namespace midianalyser
             {
                 if (begin[i].note == note && begin[i].sound == sound)
                 {
-                    begin[i].len = delta_ticks - begin[i].pos;
+                    // A note that ends where it starts lasts 1 ms, as a length of 0 would be read as 0x10000.
+                    begin[i].len = Math.Max(delta_ticks - begin[i].pos, 1);
 
                     notes.Add(begin[i]);
                     begin.RemoveAt(i);

@@ -82,6 +82,31 @@ namespace midianalyser
         }
 
         [Fact]
+        public void NoteEndingWhereItStartsLastsOneMillisecond()
+        {
+            string song = Midi("00 903c40 00 803c00 0a 903e40 0a 803e00");
+
+            Assert.Equal("01 01 81 40 3C 01 00 82 09 00 3E 0A 00 80", Run(song));
+        }
+
+        [Theory]
+        [InlineData("00 f005 7e7f0901f7")] // System Exclusive
+        [InlineData("00 ff7f03 000041")] // sequencer-specific meta event, reported as unknown
+        public void SkipsSystemExclusiveAndUnknownMetaEvents(string events)
+        {
+            TextReader input = Console.In;
+            Console.SetIn(new StringReader(""));
+            try
+            {
+                Assert.Equal("01 01 81 40 3C 0A 00 80", Run(Midi(events + " 00 903c40 0a 803c00")));
+            }
+            finally
+            {
+                Console.SetIn(input);
+            }
+        }
+
+        [Fact]
         public void ReportsUnknownControllerAndGoesOn()
         {
             TextWriter console = Console.Out;
