@@ -34,9 +34,9 @@ namespace midianalyser
 
         //-------------- Noten hinzufügen ---------
 
-        public void NoteOn(byte note, byte dyn,byte channel, byte sound, long delta_ticks)
+        public void NoteOn(byte note, byte dyn,byte channel, byte sound, long time)
         {
-            pos = delta_ticks;
+            pos = time;
 
             // MIDI channel 10 (index 9) holds percussion. Its notes get sound 0xff so they are not
             // merged with notes from melodic instruments.
@@ -45,12 +45,12 @@ namespace midianalyser
 
             begin.Add(new Note(note, pos, dyn, sound));
         }
-        public void NoteOff(byte note, byte dyn, byte channel, byte sound, long delta_ticks)
+        public void NoteOff(byte note, byte dyn, byte channel, byte sound, long time)
         {
             if (channel == 9)
                 sound = 0xff;
 
-            pos = delta_ticks;
+            pos = time;
 
             // Searches the newest open note first, so overlapping notes of the same pitch close
             // last-in, first-out. A Note Off with no matching open note is ignored.
@@ -59,7 +59,7 @@ namespace midianalyser
                 if (begin[i].note == note && begin[i].sound == sound)
                 {
                     // A note that ends where it starts lasts 1 ms, as a length of 0 would be read as 0x10000.
-                    begin[i].len = Math.Max(delta_ticks - begin[i].pos, 1);
+                    begin[i].len = Math.Max(time - begin[i].pos, 1);
 
                     notes.Add(begin[i]);
                     begin.RemoveAt(i);
