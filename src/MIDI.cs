@@ -62,7 +62,7 @@ namespace midianalyser
 
                 //Chunk Load
 
-                byte[] run = new byte[4];
+                byte[] time_signature = new byte[4];
 
                 if (!IsNext(MIDI.track))
                     throw new Exception("Track beginnt nicht mit MTrk!");
@@ -167,10 +167,10 @@ namespace midianalyser
                             case 0x58: // Time Signature
                                 {
                                     // Skips the length byte. The four time signature values are
-                                    // read into run but not used afterwards.
+                                    // read into time_signature but not used afterwards.
                                     ReadByte();
                                     for (int i = 0; i < 4; ++i)
-                                        run[i] = ReadByte();
+                                        time_signature[i] = ReadByte();
                                 } break;
 
                             case 0x59: // Key Signature
