@@ -166,11 +166,11 @@ namespace midianalyser
             bytes.Add(channels);
             bytes.Add(1);
 
-            byte[] PlayListD = new byte[256];
-            byte[] PlayListS = new byte[256];
+            byte[] channel_dyn = new byte[256];
+            byte[] channel_sound = new byte[256];
 
-            System.Array.Clear(PlayListD, 0, PlayListD.Length);
-            System.Array.Clear(PlayListS, 0, PlayListS.Length);
+            System.Array.Clear(channel_dyn, 0, channel_dyn.Length);
+            System.Array.Clear(channel_sound, 0, channel_sound.Length);
 
 
             long[] end = new long[256];
@@ -192,22 +192,22 @@ namespace midianalyser
                 }
                 else
                 {
-                    // The volume is compared in a halved form (dyn*2/channels), but a different
+                    // The volume is compared in the form dyn*2/channels, but a different
                     // value is emitted. A VOLUME command is only written when the channel's stored
                     // value changes.
-                    if (PlayListD[n.channel] != n.dyn * 2 / channels)
+                    if (channel_dyn[n.channel] != n.dyn * 2 / channels)
                     {
                         bytes.Add(VOLUME);
                         // Quieter per channel as more channels play together, and scaled by the
                         // volume argument. The result is capped at 255.
                         bytes.Add((byte)Math.Min(n.dyn * volume / channels, 0xff));
-                        PlayListD[n.channel] = (byte)(n.dyn * 2 / channels);
+                        channel_dyn[n.channel] = (byte)(n.dyn * 2 / channels);
                     }
-                    if (PlayListS[n.channel] != n.sound)
+                    if (channel_sound[n.channel] != n.sound)
                     {
                         bytes.Add(SOUND);
                         bytes.Add(n.sound);
-                        PlayListS[n.channel] = n.sound;
+                        channel_sound[n.channel] = n.sound;
                     }
 
                     bytes.Add(n.note);
