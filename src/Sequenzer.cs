@@ -173,21 +173,15 @@ namespace midianalyser
             System.Array.Clear(channel_sound, 0, channel_sound.Length);
 
 
-            long[] end = new long[256];
-
-            System.Array.Clear(end, 0, end.Length);
-
             foreach (Note n in noten)
             {
                 if (n.IsEnd)
                     bytes.Add(END);
                 else if (n.IsDelay) //Delay
                 {
-                    int help = (int)n.len;
-
                     bytes.Add(DELAY);
-                    bytes.Add((byte)(help & 0xff));
-                    bytes.Add((byte)(help >> 8));
+                    bytes.Add((byte)(n.len & 0xff));
+                    bytes.Add((byte)(n.len >> 8));
 
                 }
                 else
@@ -216,10 +210,6 @@ namespace midianalyser
                     bytes.Add((byte)(n.len & 0xff));
                     bytes.Add((byte)(n.len >> 8));
                 }
-
-                
-
-                end[n.channel] = n.end;
             }
 
             byte[] result = bytes.ToArray();
